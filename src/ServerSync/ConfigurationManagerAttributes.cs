@@ -1,0 +1,15 @@
+using BepInEx;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using UnityEngine;
+using ServerSync;
+using BepInEx.Configuration;
+using JetBrains.Annotations;
+
+namespace ServerSync
+{
+    internal class ConfigurationManagerAttributes
+    {
+        [UsedImplicitly] public bool? ReadOnly = false;
+    }
+}
