@@ -8,7 +8,6 @@ using BepInEx;
 using BepInEx.Configuration;
 
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace ZalveTro
 {

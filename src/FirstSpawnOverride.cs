@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace ZalveTro
 {
-    public class FirstSpawnOverride
+    public partial class FirstSpawnOverride
     {
         [HarmonyPatch(typeof(Player), "OnSpawned")]
         public static class Player_OnSpawned_Patch

@@ -73,6 +73,17 @@ namespace ZalveTro
             return str;
         }
 
+        // Never treat tombstone contents as fitting easily into the inventory
+        [HarmonyPatch(typeof(TombStone), "EasyFitInInventory")]
+        public class TombStone_EasyFit_Patch
+        {
+            public static bool Prefix(TombStone __instance, ref bool __result)
+            {
+                __result = false;
+                return false;
+            }
+        }
+
         [HarmonyPatch(typeof(Container), "SetInUse")]
         public static class Container_SetInUse_Patch
         {
@@ -246,7 +257,7 @@ namespace ZalveTro
         }
     }
 
-    public class FirstSpawnOverride
+    public partial class FirstSpawnOverride
     {
     }
 }

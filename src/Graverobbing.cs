@@ -54,17 +54,6 @@ namespace ZalveTro
             UnityEngine.Debug.Log(logEntry);
         }
 
-        // Never treat tombstone contents as fitting easily into the inventory
-        [HarmonyPatch(typeof(TombStone), "EasyFitInInventory")]
-        public class TombStone_EasyFit_Patch
-        {
-            public static bool Prefix(TombStone __instance, ref bool __result)
-            {
-                __result = false;
-                return false;
-            }
-        }
-
         // Monitor when a tombstone is closed, and send an RPC to the server to log relevant changes
         [HarmonyPatch(typeof(Container), "SetInUse")]
         public static class Container_SetInUse_Patch

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
-using TyrRaven;
+using static ZalveTro.TyrRaven;
 
 namespace ZalveTro {
     public class Messages {

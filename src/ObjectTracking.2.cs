@@ -6,7 +6,6 @@ using BepInEx;
 using BepInEx.Configuration;
 
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using System.Linq;
 
 

@@ -169,7 +169,7 @@ namespace ZalveTro {
         public static void DismissCommand(string[] args) {
             // Joins every argument after the command word into one name, so names with spaces
             // work. With no name given this yields an empty string.
-            string target = string.Join(" ", new ArraySegment<string>(args, 1, args.Length - 1));
+            string target = string.Join(" ", new ArraySegment<string>(args, 1, args.Length - 1).ToArray());
             // Routed without a target, so the request goes to the server to check.
             ZRoutedRpc.instance.InvokeRoutedRPC("RequestDismiss", new object[]
             {
@@ -178,7 +178,7 @@ namespace ZalveTro {
         }
 
         public static void SummonCommand(string[] args) {
-            string target = string.Join(" ", new ArraySegment<string>(args, 1, args.Length - 1));
+            string target = string.Join(" ", new ArraySegment<string>(args, 1, args.Length - 1).ToArray());
             // The summoner's own position is the destination.
             ZRoutedRpc.instance.InvokeRoutedRPC("RequestSummon", new object[] {
                 target,

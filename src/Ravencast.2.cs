@@ -18,7 +18,7 @@ namespace ZalveTro
                 return;
             Debug.Log("Sending Ravencast: " + msg);
 
-            if (sender != ZNet.instance.GetUID())
+            if (sender != ZNet.GetUID())
             {
                 var sendingPeer = ZNet.instance.GetPeer(sender);
                 if (sendingPeer == null || sendingPeer.m_rpc == null || sendingPeer.m_rpc.GetSocket() == null)
@@ -42,7 +42,7 @@ namespace ZalveTro
 
         private static void RavencastAppend(Terminal terminal, string[] args)
         {
-            var text = string.Join(" ", new ArraySegment<string>(args, 1, args.Length - 1));
+            var text = string.Join(" ", new ArraySegment<string>(args, 1, args.Length - 1).ToArray());
 
             messageBuffer += " " + text.Replace("\\n", "\n");
 

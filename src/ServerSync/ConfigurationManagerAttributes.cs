@@ -1,5 +1,4 @@
 using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 using ServerSync;
