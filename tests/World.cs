@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -20,6 +22,9 @@ namespace ZalveTro.Tests
         }
 
         public static Player Player => Player.m_localPlayer;
+
+        // What Askia still has to say, in order.
+        public static List<Raven.RavenText> RavenTexts => (List<Raven.RavenText>)typeof(TyrRaven).GetField("messageQueue", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         // A copy of a prefab, woken as the game wakes what it places.
         public static T Spawn<T>(string name, Vector3 position, params Type[] components) where T : Component
