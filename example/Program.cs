@@ -1,5 +1,5 @@
 // The host: it does the plug-in loader's part and the game's part to start the plug-in, then runs the console
-// commands read from standard input, one a line, until the input ends.
+// commands read from standard input, one a line, until the input ends, each followed by one engine frame.
 using System;
 using System.IO;
 using System.Linq;
@@ -18,6 +18,19 @@ public static class Host
             if (line.Trim().Length > 0)
             {
                 terminal.TryRunCommand(line.Trim());
+                RunFrame();
+            }
+        }
+    }
+
+    // One frame of the engine: each live behaviour's repeating methods (InvokeRepeating) run once.
+    private static void RunFrame()
+    {
+        foreach (MonoBehaviour behaviour in Resources.FindObjectsOfTypeAll(typeof(MonoBehaviour)).Cast<MonoBehaviour>().ToList())
+        {
+            foreach (string method in behaviour.m_repeating.ToList())
+            {
+                behaviour.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(behaviour, null);
             }
         }
     }

@@ -317,6 +317,10 @@ public class Raven : MonoBehaviour
             return;
         }
         RavenText text = GetBestText();
+        if (text != null && text != m_currentText)
+        {
+            Debug.Log($"{m_name} would say: {text.m_topic}: {text.m_text}");
+        }
         if (text != null && text != m_currentText && FindSpawnPoint(out Vector3 point, out GameObject landOn))
         {
             transform.position = point;
