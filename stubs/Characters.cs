@@ -141,8 +141,7 @@ public class Player : Humanoid
     public bool m_godMode;
     public Vector3 m_skinColor = Vector3.one;
     public string m_guardianPowerName = "";
-    // Not copied from the prefab: each player starts with its own keys.
-    public readonly HashSet<string> m_uniques = new HashSet<string>();
+    public HashSet<string> m_uniques = new HashSet<string>();
     public HashSet<string> m_shownTutorials = new HashSet<string>();
 
     public override void Awake()
