@@ -35,7 +35,7 @@ namespace ZalveTro
         
         public static string PowerNameToBossName(string powerName)
         {
-            return powerName.Split('_')[1];
+            return powerName.Split('_')[1].ToLower();
         }
 
         public static string BossEventToBossName(string bossEventName)
