@@ -18,6 +18,8 @@ namespace ZalveTro
         public static ConfigEntry<bool> _configLocked;
 
         private Harmony _harmony;
+        // Held so that the watcher lives as long as the plug-in; one that nothing holds is collected and stops.
+        private FileSystemWatcher _watcher;
 
         private readonly ConfigSync configSync = new ConfigSync(ModName)
         { DisplayName = ModName, CurrentVersion = ModVer, MinimumRequiredVersion = ModVer };
@@ -40,7 +42,7 @@ namespace ZalveTro
 
         private void SetupWatcher()
         {
-            FileSystemWatcher fileSystemWatcher = new FileSystemWatcher(BepInEx.Paths.ConfigPath);
+            FileSystemWatcher fileSystemWatcher = _watcher = new FileSystemWatcher(BepInEx.Paths.ConfigPath);
             fileSystemWatcher.Changed += ReadConfigValues;
             fileSystemWatcher.Created += ReadConfigValues;
             fileSystemWatcher.Renamed += ReadConfigValues;

@@ -47,6 +47,8 @@ namespace ZalveTro.Tests
         {
             Terminal unused = World.Terminal;
             string cfg = File.ReadAllText(ConfigFile);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             try
             {
                 File.WriteAllText(ConfigFile, cfg.Replace("Dungeon Exclusion Radius = 20", "Dungeon Exclusion Radius = 35"));
