@@ -204,6 +204,11 @@ public class BaseAI : MonoBehaviour
         Instances.Add(this);
     }
 
+    public void OnDestroy()
+    {
+        Instances.Remove(this);
+    }
+
     public bool IsAlerted() => m_alerted;
 }
 
