@@ -40,15 +40,13 @@ namespace BepInEx
 
     public static class Paths
     {
-        public static string GameRootPath { get; private set; }
         public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
 
         // The loader roots every folder at the game folder it runs in.
         public static void SetGameRoot(string gameRoot)
         {
-            GameRootPath = Path.GetFullPath(gameRoot);
-            BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
+            BepInExRootPath = Path.Combine(Path.GetFullPath(gameRoot), "BepInEx");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
         }
     }
@@ -101,16 +99,14 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
-            ConfigFile = configFile;
             Definition = definition;
             SettingType = settingType;
             DefaultValue = defaultValue;
@@ -138,8 +134,8 @@ namespace BepInEx.Configuration
 
         public event EventHandler SettingChanged;
 
-        public ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+        public ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description)
+            : base(definition, typeof(T), defaultValue, description)
         {
             _value = defaultValue;
         }
@@ -207,7 +203,7 @@ namespace BepInEx.Configuration
                 return (ConfigEntry<T>)existing;
             }
 
-            ConfigEntry<T> entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            ConfigEntry<T> entry = new ConfigEntry<T>(definition, defaultValue, configDescription);
             _entries[definition] = entry;
             if (_orphans.TryGetValue(definition, out string serialized))
             {

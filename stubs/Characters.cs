@@ -20,20 +20,16 @@ public class HitData
 {
     public class DamageTypes
     {
-        public float m_damage;
-        public float m_blunt;
         public float m_fire;
         public float m_lightning;
 
         public void Modify(float multiplier)
         {
-            m_damage *= multiplier;
-            m_blunt *= multiplier;
             m_fire *= multiplier;
             m_lightning *= multiplier;
         }
 
-        public float GetTotalDamage() => m_damage + m_blunt + m_fire + m_lightning;
+        public float GetTotalDamage() => m_fire + m_lightning;
     }
 
     public DamageTypes m_damage = new DamageTypes();
@@ -58,7 +54,6 @@ public class Character : MonoBehaviour
     }
 
     public ZNetView m_nview;
-    public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
     public string m_bossEvent = "";

@@ -192,8 +192,6 @@ public class ZPackage
 
     public void Write(int data) => m_writer.Write(data);
 
-    public void Write(bool data) => m_writer.Write(data);
-
     public void Write(Vector3 data)
     {
         m_writer.Write(data.x);
@@ -204,8 +202,6 @@ public class ZPackage
     public string ReadString() => m_reader.ReadString();
 
     public int ReadInt() => m_reader.ReadInt32();
-
-    public bool ReadBool() => m_reader.ReadBoolean();
 
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 }

@@ -72,8 +72,7 @@ public class Room : MonoBehaviour
         Cave = 4,
         ForestCrypt = 8,
         GoblinCamp = 16,
-        MeadowsVillage = 32,
-        DvergrTown = 64
+        DvergrTown = 32
     }
 }
 
@@ -99,8 +98,6 @@ public class DungeonGenerator : MonoBehaviour
 
 public class OfferingBowl : MonoBehaviour
 {
-    public string m_name = "";
-
     public void Awake()
     {
     }
@@ -371,7 +368,6 @@ public class TeleportWorld : MonoBehaviour
 
 public class RuneStone : MonoBehaviour
 {
-    public string m_name = "Rune stone";
     public string m_label = "";
     public string m_locationName = "";
     public string m_text = "";
