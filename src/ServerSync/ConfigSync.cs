@@ -142,9 +142,9 @@ namespace ServerSync
             allConfigs.Add(syncedEntry);
             configEntry.SettingChanged += (sender, args) =>
             {
-                if (syncedEntry.SynchronizedConfig)
+                if (syncedEntry.SynchronizedConfig && ZNet.instance != null)
                 {
-                    SendToPeers(ZNet.instance?.m_peers ?? new List<ZNetPeer>());
+                    SendToPeers(ZNet.instance.m_peers);
                 }
             };
             return syncedEntry;
