@@ -317,11 +317,12 @@ public class Raven : MonoBehaviour
             return;
         }
         RavenText text = GetBestText();
-        if (text != null && text != m_currentText)
+        if (text == null || text == m_currentText)
         {
-            Debug.Log($"{m_name} would say: {text.m_topic}: {text.m_text}");
+            return;
         }
-        if (text != null && text != m_currentText && FindSpawnPoint(out Vector3 point, out GameObject landOn))
+        Debug.Log($"{m_name} would say: {text.m_topic}: {text.m_text}");
+        if (FindSpawnPoint(out Vector3 point, out GameObject landOn))
         {
             transform.position = point;
             m_currentText = text;
