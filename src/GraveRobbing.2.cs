@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
+using System.Threading.Tasks;
 using BepInEx;
 using UnityEngine;
 
@@ -24,11 +25,11 @@ namespace ZalveTro
             request.ContentType = "application/json";
             request.ContentLength = bytes.Length;
 
-            Stream reqStream = request.GetRequestStream();
+            using Stream reqStream = request.GetRequestStream();
             reqStream.Write(bytes, 0, bytes.Length);
             reqStream.Close();
 
-            var resp = request.GetResponse();
+            using var resp = request.GetResponse();
             resp.Close();
         }
     }
@@ -246,7 +247,9 @@ namespace ZalveTro
             {
                 if (added.Count > 0 || removed.Count > 0)
                 {
-                    Webhook.SendJSON(readWebhookURL(), CreateJsonReport(looter, owner, loc, added, removed));
+                    string url = readWebhookURL(), json = CreateJsonReport(looter, owner, loc, added, removed);
+                    // Posted off the server loop, so a slow or unreachable webhook holds nothing up; a failure is logged.
+                    Task.Run(() => Webhook.SendJSON(url, json)).ContinueWith(t => Debug.Log(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
                 }                
             }
         }

@@ -157,11 +157,19 @@ namespace ZalveTro {
         }
 
         public static void RPC_BeSummoned(long sender, Vector3 destination) {
+            // Only the server sends this, once it has checked the summoner's rights; there may be no local player.
+            if (sender != ZRoutedRpc.instance.GetServerPeerID() || Player.m_localPlayer == null) {
+                return;
+            }
             UnityEngine.Debug.Log($"Player summoned to {destination}");
             Player.m_localPlayer.StartCoroutine(DelayedTeleport(Player.m_localPlayer, destination, 0.0f, "You are being summoned by the Gods"));
         }
 
         public static void RPC_BeDismissed(long sender, Vector3 destination) {
+            // Only the server sends this, once it has checked the summoner's rights; there may be no local player.
+            if (sender != ZRoutedRpc.instance.GetServerPeerID() || Player.m_localPlayer == null) {
+                return;
+            }
             UnityEngine.Debug.Log($"Player dismissed to {destination}");
             Player.m_localPlayer.StartCoroutine(DelayedTeleport(Player.m_localPlayer, destination, 3.0f, "The Gods dismiss you"));
         }

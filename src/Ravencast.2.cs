@@ -34,7 +34,7 @@ namespace ZalveTro
         }
         public static void RPC_ReceiveRavencast(long sender, string msg)
         {
-            if (ZNet.instance.IsServer() && ZNet.instance.IsDedicated())
+            if ((ZNet.instance.IsServer() && ZNet.instance.IsDedicated()) || sender != ZRoutedRpc.instance.GetServerPeerID())
                 return;
 
             TyrRaven.Message(new TyrRaven.TutorialText("", "Odin's Herald", "Adventurer! I bring information from the Powers That Be:\n\n <color=yellow>" + msg + "</color>"));

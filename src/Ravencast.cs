@@ -31,7 +31,7 @@ namespace ZalveTro
         // RPC to display the text - Client OR Server only.
         public static void RPC_ReceiveRavencast(long sender, string msg)
         {
-            if (ZNet.instance.IsServer() && ZNet.instance.IsDedicated())
+            if ((ZNet.instance.IsServer() && ZNet.instance.IsDedicated()) || sender != ZRoutedRpc.instance.GetServerPeerID())
             {
                 return;
             }

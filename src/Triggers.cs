@@ -93,7 +93,7 @@ namespace ZalveTro
                 if (enabled == false)
                     return;
                
-                if(Player.GetPlayer(__instance.m_piece.GetCreator()).m_godMode)
+                if(Player.GetPlayer(__instance.m_piece.GetCreator())?.m_godMode == true)
                 {
                     __instance.m_nview.GetZDO().Set("GodBuilt", true);
                     return;

@@ -138,10 +138,13 @@ public class ZRoutedRpc
 
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
 
+    // A client's first peer is its server.
+    public long GetServerPeerID() => ZNet.instance.IsServer() ? ZNet.GetUID() : ZNet.instance.m_peers[0].m_uid;
+
     // With no target the call goes to the server.
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
     {
-        InvokeRoutedRPC(ZNet.instance.IsServer() ? ZNet.GetUID() : ZNet.instance.m_peers[0].m_uid, methodName, parameters);
+        InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
     }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)

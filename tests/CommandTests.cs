@@ -78,6 +78,7 @@ namespace ZalveTro.Tests
             World.RavenTexts.Clear();
             ZRoutedRpc.instance.HandleRoutedRPC(thrall.m_uid, "RequestRavencast", "mutiny");
             Assert.Equal("You are not admin", Last(thrall, "RemotePrint"));
+            ZRoutedRpc.instance.HandleRoutedRPC(thrall.m_uid, "ReceiveRavencast", "mutiny");
             Assert.DoesNotContain(jarl.m_rpc.m_sent, s => s.Key == "ReceiveRavencast");
             Assert.Empty(World.RavenTexts);
             ZRoutedRpc.instance.HandleRoutedRPC(jarl.m_uid, "RequestRavencast", "feast");
@@ -105,8 +106,12 @@ namespace ZalveTro.Tests
             Assert.Equal(new[] { "Summoning Player: Big Erik", "No return location found for Big Erik" }, output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
             ZDOMan.instance.DestroyZDO(character);
 
-            // Erik's client, played by this instance, gets what the server sent him.
+            // Erik's client, played by this instance, gets what the server sent him, and nothing that another player sends.
             World.Player.transform.position = Vector3.zero;
+            ZNet.m_isServer = false;
+            ZNet.instance.m_peers.Insert(0, new ZNetPeer(new ZSocket("10.2.0.1"), 7300, ""));
+            ZRoutedRpc.instance.HandleRoutedRPC(7301, "BeSummoned", here);
+            Assert.Equal(Vector3.zero, World.Player.transform.position);
             foreach ((string rpc, string message) in new[] { ("BeSummoned", "You are being summoned by the Gods"), ("BeDismissed", "The Gods dismiss you") })
             {
                 Vector3 from = World.Player.transform.position;

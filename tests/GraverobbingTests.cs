@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using BepInEx;
 using UnityEngine;
@@ -49,12 +50,15 @@ namespace ZalveTro.Tests
             using HttpListener http = new HttpListener();
             http.Prefixes.Add(url);
             http.Start();
+            using ManualResetEventSlim closed = new ManualResetEventSlim();
             Task<string> post = Task.Run(() =>
             {
                 HttpListenerContext c = http.GetContext();
                 string body = c.Request.HttpMethod + " " + c.Request.RawUrl + " " + c.Request.ContentType + " " + new StreamReader(c.Request.InputStream).ReadToEnd();
+                // A slow webhook: it answers once the grave has closed, which must not wait for it.
+                bool waitedFor = !closed.Wait(TimeSpan.FromSeconds(5));
                 c.Response.Close();
-                return body;
+                return waitedFor ? "the grave waited for the webhook" : body;
             });
             File.WriteAllText(Hook, url + "\nignored\n");
             try
@@ -69,6 +73,7 @@ namespace ZalveTro.Tests
                 items.AddItem(Item("$item_coins", 2));
                 string log = Log;
                 grave.m_container.SetInUse(false);
+                closed.Set();
 
                 string report = Log.Substring(log.Length);
                 Assert.StartsWith("=== [" + Profile.GetName() + "] opened tombstone owned by [Bjorn] ===\n", report);
@@ -109,7 +114,7 @@ namespace ZalveTro.Tests
                 chest.SetInUse(false);
                 Assert.Equal(log, Log);
 
-                // Nothing listens at the URL: a POST would throw.
+                // Nothing listens at the URL, and an untouched grave posts nothing.
                 grave.m_container.SetInUse(false);
                 Assert.Contains("owned by [Bjorn]", Log.Substring(log.Length));
                 log = Log;
