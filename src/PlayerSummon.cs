@@ -75,6 +75,12 @@ namespace ZalveTro {
                 return;
             }
 
+            // A dead or respawning player has no character until it spawns again.
+            if (ZDOMan.instance.GetZDO( targetPeer.m_characterID ) == null) {
+                ZNet.instance.RemotePrint(senderPeer != null ? senderPeer.m_rpc : null, "Could not find player: " + target);
+                return;
+            }
+
             // Players can only be dismissed after being summoned, because their position is stored
             // at summon time.
             if (!returnLocations.ContainsKey(targetPeer.m_playerName)) {
@@ -126,6 +132,12 @@ namespace ZalveTro {
 
             if (targetPeer == senderPeer) {
                 ZNet.instance.RemotePrint(senderPeer.m_rpc, "Ah, you lonely soul");
+                return;
+            }
+
+            // A dead or respawning player has no character until it spawns again.
+            if (ZDOMan.instance.GetZDO( targetPeer.m_characterID ) == null) {
+                ZNet.instance.RemotePrint(senderPeer != null ? senderPeer.m_rpc : null, "Could not find player: " + target);
                 return;
             }
 

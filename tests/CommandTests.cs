@@ -125,7 +125,7 @@ namespace ZalveTro.Tests
         });
 
         [Fact]
-        public void SummonAndDismissRefuseNonAdminsUnknownPlayersAndThemselves() => Run((t, output) =>
+        public void SummonAndDismissRefuseNonAdminsUnknownOrDeadPlayersAndThemselves() => Run((t, output) =>
         {
             ZNetPeer jarl = Join(7401, "Jarl", true), thrall = Join(7402, "Thrall");
             void Refused(ZNetPeer from, string rpc, string target, string refusal)
@@ -137,6 +137,7 @@ namespace ZalveTro.Tests
             {
                 Refused(thrall, rpc, "Jarl", "You are not admin");
                 Refused(jarl, rpc, "Ghost", "Could not find player: Ghost");
+                Refused(jarl, rpc, "thrall", "Could not find player: thrall");
             }
             Refused(jarl, "RequestSummon", "jarl", "Ah, you lonely soul");
             Refused(jarl, "RequestDismiss", "JARL", "Don't be silly, now");
