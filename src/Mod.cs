@@ -7,7 +7,7 @@ using JetBrains.Annotations;
 
 namespace ZalveTro
 {
-    [BepInPlugin("symetix.symetixcustom", "ZalveTro", "0.14.7")]
+    [BepInPlugin(ModGuid, ModName, ModVer)]
     public class Mod : BaseUnityPlugin
     {
         private const string AuthorName = "ExampleAuthor";
