@@ -75,7 +75,7 @@ namespace ZalveTro
         }
 
         [HarmonyPatch(typeof(Player), "OnSpawned")]
-        public static class Player_Awake_Patch
+        public static class Player_OnSpawned_Patch
         {
             public static void Postfix(Player __instance)
             {
@@ -149,24 +149,23 @@ namespace ZalveTro
 
         public static void AddToHammer(GameObject prefab)
         {
-            PieceTable PIECE_TABLE = null;
+            PieceTable pieceTable = null;
             var tables = Resources.FindObjectsOfTypeAll(typeof(PieceTable));
             foreach (PieceTable table in tables)
             {
                 if (table.gameObject.name.Contains("_HammerPieceTable"))
                 {
-                    PIECE_TABLE = table;
+                    pieceTable = table;
                     break;
                 }
             }
             
-            if (PIECE_TABLE == null || PIECE_TABLE.m_pieces.Contains(prefab))
+            if (pieceTable == null || pieceTable.m_pieces.Contains(prefab))
             {
                 return;
             }
 
-            Piece p = prefab.GetComponent<Piece>();
-            PIECE_TABLE.m_pieces.Add(prefab);
+            pieceTable.m_pieces.Add(prefab);
         }
     }
 }
