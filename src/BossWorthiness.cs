@@ -12,7 +12,7 @@ namespace ZalveTro
 
         public static void RegisterRPC()
         {
-            ZRoutedRpc.instance.Register<string, Vector3>("MakeWorthy", new Action<long, string, Vector3>(RPC_MakeWorthy));
+            ZRoutedRpc.instance.Register<string, Vector3>("MakeWorthy", RPC_MakeWorthy);
         }
 
         public static string WorthyKey(string bossName)

@@ -256,7 +256,7 @@ namespace ZalveTro
 
         public static void RegisterRPC()
         {
-            ZRoutedRpc.instance.Register<ZPackage>("InventoryLog", new Action<long, ZPackage>(RPC_WriteLog));
+            ZRoutedRpc.instance.Register<ZPackage>("InventoryLog", RPC_WriteLog);
         }
     }
 

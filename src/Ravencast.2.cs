@@ -62,8 +62,8 @@ namespace ZalveTro
 
         public static void RegisterRPC()
         {
-            ZRoutedRpc.instance.Register<string>("RequestRavencast", new Action<long, string>(RPC_RequestRavencast));
-            ZRoutedRpc.instance.Register<string>("ReceiveRavencast", new Action<long, string>(RPC_ReceiveRavencast));
+            ZRoutedRpc.instance.Register<string>("RequestRavencast", RPC_RequestRavencast);
+            ZRoutedRpc.instance.Register<string>("ReceiveRavencast", RPC_ReceiveRavencast);
         }
 
         [HarmonyPatch(typeof(Terminal), "InitTerminal")]
