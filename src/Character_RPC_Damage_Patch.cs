@@ -16,8 +16,8 @@ namespace ZalveTro {
                 bool fireDeath = attacker == null && __instance.GetSEMan().HaveStatusEffect("SE_Burning");
                 // Creatures killed by wild creatures drop nothing; kills by players or tames keep
                 // their loot.
-                bool humanDeath = attacker != null && !attacker.IsPlayer() && !attacker.IsTamed();
-                if (fireDeath || humanDeath) {
+                bool wildDeath = attacker != null && !attacker.IsPlayer() && !attacker.IsTamed();
+                if (fireDeath || wildDeath) {
                     foreach (CharacterDrop characterDrop in __instance.gameObject.GetComponentsInChildren<CharacterDrop>()) {
                         characterDrop.SetDropsEnabled(false);
                     }
