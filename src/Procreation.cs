@@ -12,21 +12,20 @@ namespace ZalveTro {
         public static int SS_GetNrOfInstancesXZ(GameObject prefab, Vector3 center, float maxRange, bool eventCreaturesOnly = false, bool procreationOnly = false) {
             string cloneName = prefab.name + "(Clone)";
             if (prefab.GetComponent<BaseAI>() != null) {
-                List<BaseAI> instances = BaseAI.Instances;
                 int count = 0;
-                foreach (BaseAI baseAI in instances) {
-                    if (!(baseAI.gameObject.name != cloneName) && (maxRange <= 0.0 || Utils.DistanceXZ(center, baseAI.transform.position) <= maxRange)) {
+                foreach (BaseAI baseAI in BaseAI.Instances) {
+                    if (baseAI.gameObject.name == cloneName && (maxRange <= 0.0 || Utils.DistanceXZ(center, baseAI.transform.position) <= maxRange)) {
                         if (eventCreaturesOnly) {
                             MonsterAI monsterAI = baseAI as MonsterAI;
                             // Creatures that are not MonsterAI are always counted, even when only
                             // event creatures are asked for.
-                            if ((bool)(Object)monsterAI && !monsterAI.IsEventCreature()) {
+                            if (monsterAI && !monsterAI.IsEventCreature()) {
                                 continue;
                             }
                         }
                         if (procreationOnly) {
                             Procreation component = baseAI.GetComponent<Procreation>();
-                            if ((bool)(Object)component && !component.ReadyForProcreation()) {
+                            if (component && !component.ReadyForProcreation()) {
                                 continue;
                             }
                         }
@@ -38,7 +37,7 @@ namespace ZalveTro {
             GameObject[] gameObjectsWithTag = GameObject.FindGameObjectsWithTag("spawned");
             int taggedCount = 0;
             foreach (GameObject spawned in gameObjectsWithTag) {
-                if (spawned.name.StartsWith(cloneName) && (maxRange <= 0.0 || (double)Vector3.Distance(center, spawned.transform.position) <= maxRange)) {
+                if (spawned.name.StartsWith(cloneName) && (maxRange <= 0.0 || Vector3.Distance(center, spawned.transform.position) <= maxRange)) {
                     ++taggedCount;
                 }
             }
@@ -53,18 +52,17 @@ namespace ZalveTro {
             if (!__instance.m_nview.IsValid() || !__instance.m_nview.IsOwner() || !__instance.m_character.IsTamed()) {
                 return;
             }
-            if ((Object)__instance.m_offspringPrefab == (Object)null) {
+            if (__instance.m_offspringPrefab == null) {
                 string prefabName = Utils.GetPrefabName(__instance.m_offspring);
                 __instance.m_offspringPrefab = ZNetScene.instance.GetPrefab(prefabName);
-                int prefab = __instance.m_nview.GetZDO().GetPrefab();
-                __instance.m_myPrefab = ZNetScene.instance.GetPrefab(prefab);
+                __instance.m_myPrefab = ZNetScene.instance.GetPrefab(__instance.m_nview.GetZDO().GetPrefab());
             }
             if (__instance.IsPregnant()) {
                 if (__instance.IsDue()) {
                     __instance.ResetPregnancy();
-                    GameObject gameObject = Object.Instantiate<GameObject>(__instance.m_offspringPrefab, __instance.transform.position - __instance.transform.forward * __instance.m_spawnOffset, Quaternion.LookRotation(-__instance.transform.forward, Vector3.up));
+                    GameObject gameObject = Object.Instantiate(__instance.m_offspringPrefab, __instance.transform.position - __instance.transform.forward * __instance.m_spawnOffset, Quaternion.LookRotation(-__instance.transform.forward, Vector3.up));
                     Character component = gameObject.GetComponent<Character>();
-                    if ((bool)(Object)component) {
+                    if (component) {
                         // Offspring inherit the tamed state, at a level no lower than the
                         // parent's.
                         component.SetTamed(__instance.m_character.IsTamed());
@@ -75,7 +73,7 @@ namespace ZalveTro {
             } else {
                 // A roll at or under the pregnancy chance skips this tick, as do alerted or hungry
                 // creatures, so a higher chance value means less breeding.
-                if ((double)Random.value <= (double)__instance.m_pregnancyChance || __instance.m_baseAI.IsAlerted() || __instance.m_tameable.IsHungry()) {
+                if (Random.value <= __instance.m_pregnancyChance || __instance.m_baseAI.IsAlerted() || __instance.m_tameable.IsHungry()) {
                     return;
                 }
                 // The cap counts both parents and offspring nearby, using the local counter.

@@ -22,7 +22,7 @@ namespace ZalveTro {
         public static bool Prefix(TeleportWorld __instance, string tag) {
             // When the owner changes the tag to something new, the old target link is cleared so
             // the portal re-pairs by the new tag. The original RPC still runs afterwards.
-            if (__instance.m_nview.IsValid() && __instance.m_nview.IsOwner() && !(__instance.GetText() == tag)) {
+            if (__instance.m_nview.IsValid() && __instance.m_nview.IsOwner() && __instance.GetText() != tag) {
                 __instance.m_nview.GetZDO().Set("target", ZDOID.None);
             }
             return true;
