@@ -15,7 +15,7 @@ namespace ZalveTro
 
                 // Must be set up here, as after a character logs in, they need to be able to see Askia.
                 if(!Raven.IsInstantiated())
-                    GameObject.Instantiate(Tutorial.instance.m_ravenPrefab, new Vector3(0, 0, 0), Quaternion.identity);
+                    GameObject.Instantiate(Tutorial.instance.m_ravenPrefab, Vector3.zero, Quaternion.identity);
 
                 return true;
             }

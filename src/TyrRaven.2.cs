@@ -10,7 +10,7 @@ namespace ZalveTro
     public static class TyrRaven
     {
         //RAVEN DEFS
-        public static Raven r = null;
+        public static Raven askia = null;
         public static GameObject landOn = null;
 
         public class TutorialText
@@ -46,10 +46,10 @@ namespace ZalveTro
 
         public static void CreateAskia()
         {
-            r = UnityEngine.Object.Instantiate(s_askiaPrefab, new Vector3(0, 0, 0), Quaternion.identity).GetComponent<Raven>();
-            if (r != null)
+            askia = UnityEngine.Object.Instantiate(s_askiaPrefab, Vector3.zero, Quaternion.identity).GetComponent<Raven>();
+            if (askia != null)
             {
-                SetupRaven(r);
+                SetupRaven(askia);
             }
         }
 
@@ -60,16 +60,16 @@ namespace ZalveTro
             raven.m_textCullDistance = 15.0f;
             raven.gameObject.transform.localScale = new Vector3(3.0f, 2.6f, 3.6f);
 
-            r.m_randomTextsImportant.Clear();
-            r.m_randomTextsImportant.Add("Wanderer, I would speak with you!");
-            r.m_randomTextsImportant.Add("Wanderer, a moment, please!");
+            askia.m_randomTextsImportant.Clear();
+            askia.m_randomTextsImportant.Add("Wanderer, I would speak with you!");
+            askia.m_randomTextsImportant.Add("Wanderer, a moment, please!");
         }
 
         public static Raven.RavenText GetText()
         {
-            if (r.m_hasTalked)
+            if (askia.m_hasTalked)
             {
-                messageQueue.RemoveAll(txt => txt == r.m_currentText);
+                messageQueue.RemoveAll(txt => txt == askia.m_currentText);
             }
             messageQueue.RemoveAll(txt => Player.m_localPlayer.HaveSeenTutorial(txt.m_key));
 
@@ -127,7 +127,7 @@ namespace ZalveTro
     {
         static bool Prefix(Raven __instance)
         {
-            if (__instance == TyrRaven.r)
+            if (__instance == TyrRaven.askia)
             {
                 Triggers.CheckLocationTriggers();
             }
@@ -141,7 +141,7 @@ namespace ZalveTro
     {
         static bool Prefix(Raven __instance, ref Raven.RavenText __result)
         {
-            if (__instance == TyrRaven.r)
+            if (__instance == TyrRaven.askia)
             {
                 __result = TyrRaven.GetText();
                 return false;
@@ -156,32 +156,32 @@ namespace ZalveTro
     {
         static bool Prefix(Raven __instance, ref bool __result, ref Vector3 point, ref GameObject landOn)
         {
-            if (__instance == TyrRaven.r)
+            if (__instance == TyrRaven.askia)
             {
-                float num = 5000f;
+                float maxHeight = 5000f;
                 Vector3 position = Player.m_localPlayer.transform.position;
                 Vector3 forward = Utils.GetMainCamera().transform.forward;
                 forward.y = 0f;
                 forward.Normalize();
                 point = new Vector3(0f, -999f, 0f);
                 landOn = null;
-                bool flag = false;
+                bool found = false;
                 for (int i = 0; i < 20; i++)
                 {
-                    Vector3 vector = Quaternion.Euler(0f, (float)UnityEngine.Random.Range(-30, 30), 0f) * forward;
-                    Vector3 vector2 = position + vector * UnityEngine.Random.Range(__instance.m_spawnDistance - 5f, __instance.m_spawnDistance);
-                    float num2;
-                    Vector3 rhs;
-                    GameObject gameObject;
-                    if (ZoneSystem.instance.GetSolidHeight(vector2, out num2, out rhs, out gameObject) && num2 > ZoneSystem.instance.m_waterLevel && num2 > point.y && num2 < num && rhs.y > 0.5f && Mathf.Abs(num2 - position.y) < 2f)
+                    Vector3 direction = Quaternion.Euler(0f, UnityEngine.Random.Range(-30, 30), 0f) * forward;
+                    Vector3 candidate = position + direction * UnityEngine.Random.Range(__instance.m_spawnDistance - 5f, __instance.m_spawnDistance);
+                    float height;
+                    Vector3 normal;
+                    GameObject ground;
+                    if (ZoneSystem.instance.GetSolidHeight(candidate, out height, out normal, out ground) && height > ZoneSystem.instance.m_waterLevel && height > point.y && height < maxHeight && normal.y > 0.5f && Mathf.Abs(height - position.y) < 2f)
                     {
-                        vector2.y = num2;
-                        point = vector2;
-                        landOn = gameObject;
-                        flag = true;
+                        candidate.y = height;
+                        point = candidate;
+                        landOn = ground;
+                        found = true;
                     }
                 }
-                __result = flag;
+                __result = found;
 
                 return false;
             }

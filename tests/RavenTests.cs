@@ -18,7 +18,7 @@ namespace ZalveTro.Tests
         {
             Player p = World.Player;
             var queue = World.RavenTexts.ToList();
-            var was = (r.transform.position, r.m_currentText, r.m_hasTalked, p.transform.position, p.m_shownTutorials.ToHashSet());
+            var was = (askia.transform.position, askia.m_currentText, askia.m_hasTalked, p.transform.position, p.m_shownTutorials.ToHashSet());
             try
             {
                 World.RavenTexts.Clear();
@@ -28,7 +28,7 @@ namespace ZalveTro.Tests
             {
                 World.RavenTexts.Clear();
                 World.RavenTexts.AddRange(queue);
-                (r.transform.position, r.m_currentText, r.m_hasTalked, p.transform.position, p.m_shownTutorials) = was;
+                (askia.transform.position, askia.m_currentText, askia.m_hasTalked, p.transform.position, p.m_shownTutorials) = was;
                 Player.m_localPlayer = p;
                 Utils.GetMainCamera().transform.rotation = Quaternion.identity;
                 ZoneSystem.instance.m_groundHeight = 32f;
@@ -39,9 +39,9 @@ namespace ZalveTro.Tests
         public void AskiaIsMadeAtWorldStartWhileOtherRavensKeepTheirWays()
         {
             Terminal unused = World.Terminal;
-            Assert.Equal(("Raven(Clone)", "Askia", new Vector3(3f, 2.6f, 3.6f), 100000f), (r.name, r.m_name, r.transform.localScale, r.transform.position.y));
-            Assert.Equal(new[] { "Wanderer, I would speak with you!", "Wanderer, a moment, please!" }, r.m_randomTextsImportant);
-            Assert.Equal(new[] { "IdleEffect", "CheckSpawn" }, r.m_repeating);
+            Assert.Equal(("Raven(Clone)", "Askia", new Vector3(3f, 2.6f, 3.6f), 100000f), (askia.name, askia.m_name, askia.transform.localScale, askia.transform.position.y));
+            Assert.Equal(new[] { "Wanderer, I would speak with you!", "Wanderer, a moment, please!" }, askia.m_randomTextsImportant);
+            Assert.Equal(new[] { "IdleEffect", "CheckSpawn" }, askia.m_repeating);
 
             int before = Raven.m_staticTexts.Count;
             Raven hugin = Object.Instantiate(Tutorial.instance.m_ravenPrefab, Vector3.one, Quaternion.identity).GetComponent<Raven>();
@@ -68,19 +68,19 @@ namespace ZalveTro.Tests
         public void NearTheStonesAskiaBringsTheWelcomeAndMovesOnOnceTold() => Keep(p =>
         {
             p.transform.position = new Vector3(142f, 33f, 1f);
-            r.CheckSpawn();
+            askia.CheckSpawn();
             Player.m_localPlayer = null;
             p.transform.position = new Vector3(139f, 33f, 1f);
-            r.CheckSpawn();
+            askia.CheckSpawn();
             Assert.Empty(World.RavenTexts);
 
             Player.m_localPlayer = p;
-            r.CheckSpawn();
+            askia.CheckSpawn();
             Assert.Equal(Messages.welcomeText.m_text + Messages.sacrificialStones.m_text, Said);
-            Assert.Equal((World.RavenTexts[0], 32f), (r.m_currentText, r.transform.position.y));
-            r.m_hasTalked = true;
-            r.CheckSpawn();
-            Assert.Equal((Messages.sacrificialStones.m_text, World.RavenTexts[0]), (Said, r.m_currentText));
+            Assert.Equal((World.RavenTexts[0], 32f), (askia.m_currentText, askia.transform.position.y));
+            askia.m_hasTalked = true;
+            askia.CheckSpawn();
+            Assert.Equal((Messages.sacrificialStones.m_text, World.RavenTexts[0]), (Said, askia.m_currentText));
         });
 
         [Fact]
@@ -93,10 +93,10 @@ namespace ZalveTro.Tests
             }
             Assert.Equal("abnn", Said);
             p.m_shownTutorials.Add("test_a");
-            (r.m_currentText, r.m_hasTalked) = (World.RavenTexts[1], false);
-            Assert.Equal("b", r.GetBestText().m_text);
-            r.m_hasTalked = true;
-            Assert.Equal("n", r.GetBestText().m_text);
+            (askia.m_currentText, askia.m_hasTalked) = (World.RavenTexts[1], false);
+            Assert.Equal("b", askia.GetBestText().m_text);
+            askia.m_hasTalked = true;
+            Assert.Equal("n", askia.GetBestText().m_text);
             Assert.Equal("nn", Said);
         });
 
@@ -105,15 +105,15 @@ namespace ZalveTro.Tests
         {
             p.transform.position = new Vector3(0f, 33f, 0f);
             Utils.GetMainCamera().transform.rotation = Quaternion.Euler(20f, 90f, 0f);
-            Assert.True(r.FindSpawnPoint(out Vector3 point, out GameObject landOn));
+            Assert.True(askia.FindSpawnPoint(out Vector3 point, out GameObject landOn));
             Assert.Equal(32f, point.y);
             Assert.InRange(Utils.DistanceXZ(point, p.transform.position), 4.9f, 10.1f);
             Assert.InRange(Mathf.Abs(point.z), 0f, point.x * 0.58f);
 
             p.transform.position = new Vector3(0f, 34.5f, 0f);
-            Assert.False(r.FindSpawnPoint(out point, out landOn));
+            Assert.False(askia.FindSpawnPoint(out point, out landOn));
             ZoneSystem.instance.m_groundHeight = p.transform.position.y = 29f;
-            Assert.False(r.FindSpawnPoint(out point, out landOn));
+            Assert.False(askia.FindSpawnPoint(out point, out landOn));
         });
 
         [Fact]
@@ -123,7 +123,7 @@ namespace ZalveTro.Tests
             var was = (Game.instance.m_firstSpawn, Game.instance.m_playerProfile);
             var (tv, intro) = (TextViewer.instance, TextViewer.instance.m_introText);
             var view = (intro.maxVisibleLines, intro.rectTransform.anchoredPosition, tv.m_topic, tv.m_text);
-            Live<Raven>().Where(x => x != r).ToList().ForEach(x => Object.Destroy(x.gameObject));
+            Live<Raven>().Where(x => x != askia).ToList().ForEach(x => Object.Destroy(x.gameObject));
             var valkyries = Live<Valkyrie>();
             Game.instance.m_firstSpawn = true;
             Player[] players = { Game.instance.SpawnPlayer(Vector3.one), Game.instance.SpawnPlayer(Vector3.one) };
@@ -132,7 +132,7 @@ namespace ZalveTro.Tests
             {
                 Vector3 target = new Vector3(147.1f, 2512.5f, 770.5f), launch = new Vector3(1231f, 3264.3f, 724.4f);
                 Assert.Equal((target, Vector3.one), (players[0].transform.position, players[1].transform.position));
-                Assert.Single(Live<Raven>(), x => x != r);
+                Assert.Single(Live<Raven>(), x => x != askia);
                 Vector3 descent = target + (launch - target).normalized * 200f, away = target + ((target - descent) with { y = 0f }).normalized * 200f;
                 Assert.Equal((launch, descent, away with { y = launch.y }), (v.transform.position, v.m_descentStart, v.m_flyAwayPoint));
 
