@@ -89,9 +89,7 @@ namespace ZalveTro {
             }
 
             // Tell target peer to respawn
-            ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer.m_uid, "BeDismissed", new object[] {
-                returnLocations[targetPeer.m_playerName]
-            });
+            ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer.m_uid, "BeDismissed", returnLocations[targetPeer.m_playerName]);
 
             // Removed after use, so each summon allows one dismiss.
             returnLocations.Remove(targetPeer.m_playerName);
@@ -148,9 +146,7 @@ namespace ZalveTro {
             ZNet.instance.RemotePrint(senderPeer != null ? senderPeer.m_rpc : null, "Summoning Player: " + targetPeer.m_playerName);
 
             // Tell target peer to respawn
-            ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer.m_uid, "BeSummoned", new object[] {
-                destination
-            });
+            ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer.m_uid, "BeSummoned", destination);
         }
 
         /// <summary>
@@ -191,19 +187,13 @@ namespace ZalveTro {
             // work. With no name given this yields an empty string.
             string target = string.Join(" ", new ArraySegment<string>(args, 1, args.Length - 1).ToArray());
             // Routed without a target, so the request goes to the server to check.
-            ZRoutedRpc.instance.InvokeRoutedRPC("RequestDismiss", new object[]
-            {
-                target
-            });
+            ZRoutedRpc.instance.InvokeRoutedRPC("RequestDismiss", target);
         }
 
         public static void SummonCommand(string[] args) {
             string target = string.Join(" ", new ArraySegment<string>(args, 1, args.Length - 1).ToArray());
             // The summoner's own position is the destination.
-            ZRoutedRpc.instance.InvokeRoutedRPC("RequestSummon", new object[] {
-                target,
-                Player.m_localPlayer.transform.position
-            });
+            ZRoutedRpc.instance.InvokeRoutedRPC("RequestSummon", target, Player.m_localPlayer.transform.position);
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace ZalveTro
                 }
             }
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZNetView.Everybody, "ReceiveRavencast", new object[] { msg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZNetView.Everybody, "ReceiveRavencast", msg);
         }
         public static void RPC_ReceiveRavencast(long sender, string msg)
         {
@@ -56,7 +56,7 @@ namespace ZalveTro
 
         private static void RavencastSend(Terminal terminal, string[] args)
         {
-            ZRoutedRpc.instance.InvokeRoutedRPC("RequestRavencast", new object[] { messageBuffer });
+            ZRoutedRpc.instance.InvokeRoutedRPC("RequestRavencast", messageBuffer);
             RavencastClear();
         }
 
