@@ -17,8 +17,7 @@ namespace ZalveTro
             if (string.IsNullOrEmpty(webhookURL)) { Debug.Log("Webook request to empty URL");  return;  }
 
             Debug.Log("Sending POST to webhook");
-            var encoding = System.Text.Encoding.UTF8;
-            byte[] bytes = encoding.GetBytes(json);
+            byte[] bytes = Encoding.UTF8.GetBytes(json);
 
             var request = System.Net.WebRequest.Create(webhookURL);
             request.Method = "POST";
