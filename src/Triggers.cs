@@ -7,14 +7,14 @@ namespace ZalveTro
 {
     public static class Triggers
     {
-        private static bool CheckWardPlacement(PrivateArea po)
+        private static bool CheckWardPlacement(PrivateArea ward)
         {
-            if (po.m_piece && !po.m_piece.IsCreator())
+            if (ward.m_piece && !ward.m_piece.IsCreator())
                 return true;
 
             foreach (OfferingBowl o in ObjectTracking.offeringBowls)
             {
-                if(o != null && po.IsInside(o.transform.position, 3.0f))
+                if(o != null && ward.IsInside(o.transform.position, 3.0f))
                 {
                     Debug.Log("Ward built within range of OfferingBowl!");
                     TyrRaven.Message(Messages.wardBossProximity);
@@ -24,7 +24,7 @@ namespace ZalveTro
 
             foreach (BossStone bs in ObjectTracking.bossStones)
             {
-                if(bs != null && po.IsInside(bs.transform.position, 3.0f))
+                if(bs != null && ward.IsInside(bs.transform.position, 3.0f))
                 {
                     Debug.Log("Ward built within range of BossStone!");
                     TyrRaven.Message(Messages.wardBossProximity);
@@ -34,7 +34,7 @@ namespace ZalveTro
 
             foreach (DungeonGenerator d in ObjectTracking.dungeons)
             {
-                if(d != null && po.IsInside(d.transform.position, 3.0f))
+                if(d != null && ward.IsInside(d.transform.position, 3.0f))
                 {
                     Debug.Log($"Ward built within range of Dungeon - checking dungeon type: {d.m_themes} :: {(int)d.m_themes}");
                     if( d.m_themes.HasFlag(Room.Theme.Crypt) ||
@@ -63,14 +63,14 @@ namespace ZalveTro
         }
 
         // Coroutine to defer ward destruction
-        private static IEnumerator AnnihilateWard(PrivateArea __instance)
+        private static IEnumerator AnnihilateWard(PrivateArea ward)
         {
             // Strike the ward with harmless lightning, then destroy it
             yield return new WaitForSeconds(UnityEngine.Random.Range(0.4f, 0.9f));
-            var zaps = GameObject.Instantiate(lightningPrefab, __instance.transform.position, __instance.transform.rotation).GetComponentsInChildren<Aoe>();
+            var zaps = GameObject.Instantiate(lightningPrefab, ward.transform.position, ward.transform.rotation).GetComponentsInChildren<Aoe>();
             foreach(var z in zaps)
                 z.m_damage.Modify(0);
-            DestroyPiece(__instance.m_piece);
+            DestroyPiece(ward.m_piece);
         }
 
         public static Incinerator? incineratorPrefab;
