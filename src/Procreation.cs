@@ -24,8 +24,8 @@ namespace ZalveTro {
                             }
                         }
                         if (procreationOnly) {
-                            Procreation component = baseAI.GetComponent<Procreation>();
-                            if (component && !component.ReadyForProcreation()) {
+                            Procreation procreation = baseAI.GetComponent<Procreation>();
+                            if (procreation && !procreation.ReadyForProcreation()) {
                                 continue;
                             }
                         }
@@ -60,15 +60,15 @@ namespace ZalveTro {
             if (__instance.IsPregnant()) {
                 if (__instance.IsDue()) {
                     __instance.ResetPregnancy();
-                    GameObject gameObject = Object.Instantiate(__instance.m_offspringPrefab, __instance.transform.position - __instance.transform.forward * __instance.m_spawnOffset, Quaternion.LookRotation(-__instance.transform.forward, Vector3.up));
-                    Character component = gameObject.GetComponent<Character>();
-                    if (component) {
+                    GameObject offspring = Object.Instantiate(__instance.m_offspringPrefab, __instance.transform.position - __instance.transform.forward * __instance.m_spawnOffset, Quaternion.LookRotation(-__instance.transform.forward, Vector3.up));
+                    Character character = offspring.GetComponent<Character>();
+                    if (character) {
                         // Offspring inherit the tamed state, at a level no lower than the
                         // parent's.
-                        component.SetTamed(__instance.m_character.IsTamed());
-                        component.SetLevel(Mathf.Max(__instance.m_minOffspringLevel, __instance.m_character.GetLevel()));
+                        character.SetTamed(__instance.m_character.IsTamed());
+                        character.SetLevel(Mathf.Max(__instance.m_minOffspringLevel, __instance.m_character.GetLevel()));
                     }
-                    __instance.m_birthEffects.Create(gameObject.transform.position, Quaternion.identity);
+                    __instance.m_birthEffects.Create(offspring.transform.position, Quaternion.identity);
                 }
             } else {
                 // A roll at or under the pregnancy chance skips this tick, as do alerted or hungry
