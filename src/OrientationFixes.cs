@@ -162,9 +162,9 @@ namespace ZalveTro {
                         // Each extra jar is placed 0.25 units lower, so a stack of 4 spreads down
                         // to 0.75 below.
                         Vector3 dropPosition = position + new Vector3(offset.x, -0.25f * i, offset.y);
-                        ItemDrop component = UnityEngine.Object.Instantiate<ItemDrop>(__instance.m_honeyItem, dropPosition, Quaternion.identity).GetComponent<ItemDrop>();
-                        if (component) {
-                            component.SetStack(Game.instance.ScaleDrops(__instance.m_honeyItem.m_itemData, 1));
+                        ItemDrop honey = UnityEngine.Object.Instantiate(__instance.m_honeyItem, dropPosition, Quaternion.identity);
+                        if (honey) {
+                            honey.SetStack(Game.instance.ScaleDrops(__instance.m_honeyItem.m_itemData, 1));
                         }
                     }
                     __instance.ResetLevel();
