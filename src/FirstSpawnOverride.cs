@@ -29,17 +29,17 @@ namespace ZalveTro
                 {
                     Vector3 launchPoint = new Vector3(1231.0f, 3264.3f, 724.4f);
                     
-                    Vector3 v = (__instance.m_targetPoint - launchPoint).normalized;
-                    __instance.m_descentStart = __instance.m_targetPoint - v * __instance.m_startDescentDistance;
+                    Vector3 descentDirection = (__instance.m_targetPoint - launchPoint).normalized;
+                    __instance.m_descentStart = __instance.m_targetPoint - descentDirection * __instance.m_startDescentDistance;
                     
                     // Update Valkyrie's starting point
                     __instance.gameObject.transform.position = launchPoint;
                     __instance.m_startAltitude = launchPoint.y;
 
-                    Vector3 vector = __instance.m_targetPoint - __instance.m_descentStart;
-                    vector.y = 0f;
-                    vector.Normalize();
-                    __instance.m_flyAwayPoint = __instance.m_targetPoint + vector * __instance.m_startDescentDistance;
+                    Vector3 flyAwayDirection = __instance.m_targetPoint - __instance.m_descentStart;
+                    flyAwayDirection.y = 0f;
+                    flyAwayDirection.Normalize();
+                    __instance.m_flyAwayPoint = __instance.m_targetPoint + flyAwayDirection * __instance.m_startDescentDistance;
                     __instance.m_flyAwayPoint.y = __instance.m_startAltitude;
                 }
         }
